@@ -356,5 +356,5 @@ internal static class MailScan {
         string result = Analyse(Scanning.Walk(folder, path => unread++, () => token.IsCancellationRequested).Where(IsMessage), token, progress, "Cartella di posta");
         if (unread > 0) progress.Warn(); return result + "\r\nPercorsi non accessibili: " + unread + ".";
     }
-    internal static string Outlook(CancellationToken token, ScanProgress progress) { CheckReady(); return OutlookInbox.Scan(token, progress); }
+    internal static string Outlook(CancellationToken token, ScanProgress progress) { CheckReady(); return OutlookInbox.Scan(token, progress, null); }
 }

@@ -285,7 +285,7 @@ sealed class MonitorLoop
                 DateTime now = DateTime.UtcNow;
                 if (now >= nextDrives) { try { Drives(); } catch (Exception error) { App.Log(log, "Inventario volumi · " + error.Message); } nextDrives = now.AddSeconds(5); }
                 bool paused = App.Paused();
-                if (now >= nextBeat) { App.Save(heartbeatPath, App.Json().Serialize(new { at = now.ToString("o"), edition = "BASE", version = "0.10.5", pid = Process.GetCurrentProcess().Id, paused, watchers = watchers.Count })); nextBeat = now.AddSeconds(5); }
+                if (now >= nextBeat) { App.Save(heartbeatPath, App.Json().Serialize(new { utc = now.ToString("o"), edition = "BASE", version = "0.10.5", pid = Process.GetCurrentProcess().Id, paused, watchers = watchers.Count })); nextBeat = now.AddSeconds(5); }
                 lock (gate) if (paused) pending.Clear(); else if (pending.Count > 0 && now >= nextBatch && (batch == null || batch.IsCompleted)) { string[] next = pending.Take(256).ToArray(); pending.ExceptWith(next); nextBatch = now.AddSeconds(15); batch = Task.Run(() => Check(next)); }
                 Thread.Sleep(700);
             }

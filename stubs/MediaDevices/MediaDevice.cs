@@ -1,0 +1,5 @@
+// PLACEHOLDER (skeleton): replaced by the stand-in for the MediaDevices library.
+namespace MediaDevices
+{
+    public sealed class MediaDevice { }
+}
