@@ -177,6 +177,7 @@ else if(name=="Anti-rootkit")RootkitPage();
 else if(name=="Scansioni")Scans();else if(name=="Protezione")Protection();
 else if(name=="Attività")ActivityPage();else if(name=="Licenza")LicensePage();
 else if(name=="Aggiornamenti")Updates();else if(name=="Conferma licenza")ReceiptPage();
+else if(name=="Controllo posta")MailCheckPage();
 Card state=PanelCard("Stato operazione");
 feedback=LabelIn(state,note=="" ? "Pronto." : note);
 if(name!="Licenza"&&name!="Conferma licenza"){InputFrame outputFrame=new InputFrame("Rapporto operazione",normal,true);
@@ -245,7 +246,15 @@ mailStatus=LabelIn(card,mailGuard.Status);
 LabelIn(card,"Con l’estensione attiva, RenveRio controlla i link aperti nella webmail. Controlla i file salvati in Download e la posta disponibile localmente in Outlook classico e Thunderbird.");
 var actions=Row(card);Btn(actions,"Ultimo controllo",delegate{SetReport(App.Read(MailGuard.ResultPath,"Nessun controllo registrato."));});
 Btn(actions,"Ultimo avviso",delegate{SetReport(App.Read(Path.Combine(App.Profile,"ultimo-avviso-email.txt"),"Nessun avviso registrato."));});
+Btn(actions,"Controllo posta",delegate{Open("Controllo posta");},true);
 Btn(actions,"Registro email e download",delegate{SetReport(string.Join(Environment.NewLine,App.Tail(MailGuard.LogPath,60)));});}
+void MailCheckPage(){var card=PanelCard("Controllo manuale della posta");
+LabelIn(card,"Analizza con le firme ClamAV la Posta in arrivo di Outlook classico, i messaggi o gli allegati salvati, oppure una cartella di posta (.eml, .mbox).");
+var actions=Row(card);
+Btn(actions,"Posta Outlook",delegate{ScanWork("Posta Outlook",MailScan.Outlook);},true);
+Btn(actions,"Scegli messaggi",delegate{using(OpenFileDialog dialog=new OpenFileDialog{Multiselect=true,Title="Scegli messaggi o allegati salvati"})
+if(dialog.ShowDialog(this)==DialogResult.OK){string[] files=dialog.FileNames;ScanWork("Scegli messaggi",delegate(CancellationToken t,ScanProgress p){return MailScan.Files(files,t,p,"Messaggi scelti");});}});
+Btn(actions,"Cartella di posta",delegate{Pick(delegate(string folder){ScanWork("Cartella di posta",delegate(CancellationToken t,ScanProgress p){return MailScan.Folder(folder,t,p);});});});}
 void RootkitPage(){var card=PanelCard("Anti-rootkit RenveRio");
 LabelIn(card,"Controlla i driver registrati e i file in System32\\drivers e DriverStore con le impronte SHA-256 dei driver malevoli censiti da LOLDrivers.");
 LabelIn(card,"Catalogo attivo: "+RootkitCatalog.Load().Count+" firme. Ricerca degli aggiornamenti ogni 6 ore.");
