@@ -33,7 +33,7 @@ start=b==10;}return end;}
   internal bool Same(Stamp other){return other!=null&&Length==other.Length&&Modified==other.Modified&&Created==other.Created;}}
 }
 internal static class TrialAccess {
- private const string Origin="https://licenze.renverio.example";
+ internal const string Origin="https://licenze.renverio.example";
  private const int TrialSeconds=60*60*24*15;private static readonly Stopwatch clock=Stopwatch.StartNew();private static readonly object gate=new object(),network=new object();private static double deadline,nextCheck;private static bool checking;private static string message="Verifica della prova in corso…";
  private static string Device(){using(RegistryKey root=RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,RegistryView.Registry64))using(RegistryKey key=root.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography")){Guid id;if(key==null||!Guid.TryParse(Convert.ToString(key.GetValue("MachineGuid")),out id))throw new InvalidOperationException("Identificativo Windows non disponibile.");return App.HashText("RenveRio Security trial v1|"+id.ToString("D")).ToLowerInvariant();}}
  private static int ValidRemaining(Dictionary<string,object> response){int seconds;string kind=App.Str(response,"kind");if(App.Str(response,"edition")!="BASE"||(kind!="trial"&&kind!="none")||!int.TryParse(App.Str(response,"remaining"),NumberStyles.None,CultureInfo.InvariantCulture,out seconds)||seconds<0||seconds>TrialSeconds||(kind=="none"&&seconds!=0))throw new InvalidOperationException("Risposta del servizio di prova non valida.");return seconds;}
