@@ -24,8 +24,10 @@ sealed class License
         server = (server ?? "").Trim();
         Values["license_server"] = server == "" ? TrialAccess.Origin : server;
         Values["update_server"] = (extra ?? "").Trim();
-        App.Save(Store, App.Json().Serialize(Values));
+        Keep();
     }
+
+    void Keep() { App.Save(Store, App.Json().Serialize(Values)); }
 
     internal string Call(bool activate, string code)
     {
@@ -46,13 +48,13 @@ sealed class License
             {
                 Values.Remove("license_confirmation");
                 Values.Remove("expires");
-                App.Save(Store, App.Json().Serialize(Values));
+                Keep();
             }
             throw new InvalidOperationException(LicenseAccess.Refusal(answer));
         }
         foreach (string key in new[] { "expires", "license_confirmation", "customer", "activated" })
             if (answer.ContainsKey(key)) Values[key] = answer[key];
-        App.Save(Store, App.Json().Serialize(Values));
+        Keep();
         string result = "Licenza attiva fino al " + App.Date(Values.Str("expires")) + ".";
         try { return result + " " + App.Command("license:" + answer.Str("grant")); }
         catch (Exception e) { return result + " Il servizio non ha ricevuto la licenza: " + e.Message; }
@@ -106,7 +108,7 @@ static class LicenseAccess
 
     internal static void AcceptGrant(string grant, string caller)
     {
-        var answer = Ask(TrialAccess.Origin + "/license/grant", new Dictionary<string, object> { { "edition", App.Edition }, { "grant", grant } });
+        var answer = Confirm(grant);
         if (!Confirmed(answer)) throw new InvalidOperationException(Refusal(answer));
         App.Save(Store, App.Json().Serialize(new Dictionary<string, object> { { "grant", grant }, { "caller", caller }, { "expires", answer.Str("expires") } }));
     }
@@ -115,11 +117,17 @@ static class LicenseAccess
     {
         var kept = App.Load(Store);
         if (kept.Str("grant") == "") return;
-        var answer = Ask(TrialAccess.Origin + "/license/grant", new Dictionary<string, object> { { "edition", App.Edition }, { "grant", kept.Str("grant") } });
+        var answer = Confirm(kept.Str("grant"));
         if (answer.Str("status") == "refused") { File.Delete(Store); return; }
         if (!Confirmed(answer)) throw new InvalidOperationException(Refusal(answer));
         kept["expires"] = answer.Str("expires");
         App.Save(Store, App.Json().Serialize(kept));
+    }
+
+    // The service asks only RenveRio's own licence server, never the address the user chose.
+    static Dictionary<string, object> Confirm(string grant)
+    {
+        return Ask(TrialAccess.Origin + "/license/grant", new Dictionary<string, object> { { "edition", App.Edition }, { "grant", grant } });
     }
 
     // The server's answer, also when it comes with an HTTP error status and a message in its body.
