@@ -20,7 +20,7 @@ public class PortableStorageTests : IDisposable
         File.WriteAllText(Path.Combine(storage, "autorun.inf"), "[autorun]\r\nopen=setup.exe\r\n");
         File.WriteAllText(Path.Combine(storage, "avvio.ps1"), script);
         File.WriteAllText(Path.Combine(storage, "avvio.ps1 vecchi", "avvio.ps1"), script);
-        File.WriteAllBytes(Path.Combine(storage, "setup.exe"), new byte[] { 0x4D, 0x5A, 0x90, 0, 3 });
+        File.WriteAllText(Path.Combine(storage, "setup.exe"), "MZ" + new string('\x90', 254));
         using (FileStream video = new FileStream(Path.Combine(storage, "DCIM", "video.mp4"), FileMode.Create)) video.SetLength(20L << 20);
         Environment.SetEnvironmentVariable("RENVERIO_MTP_DEVICES", devices);
     }
@@ -48,9 +48,15 @@ public class PortableStorageTests : IDisposable
     [Fact]
     public void QuickScanReportsDevicePathsAndLeavesNoCopy()
     {
-        string report = PortableStorage.Scan(Phone(), () => false, new ScanProgress(), true);
+        TestEngine.Install();
+        string exe = Path.Combine(devices, Name, "Interna", "setup.exe");
+        TestSetup.Run("sh", "-c " + App.Quote("sigtool --md5 " + App.Quote(exe) + " > " + App.Quote(Path.Combine(TestEngine.Database, "mtp.hdb"))));
+        string report;
+        try { report = PortableStorage.Scan(Phone(), () => false, new ScanProgress(), true); }
+        finally { TestEngine.Remove(); }
 
         Assert.Contains("File selezionati: 4.", report);
+        Assert.Contains(Name + @"\Interna\setup.exe: setup.exe.UNOFFICIAL FOUND", report);
         Assert.Contains(Name + @"\Interna\avvio.ps1 · Possibile offuscamento di script", report);
         Assert.Contains(Name + @"\Interna\avvio.ps1 vecchi\avvio.ps1 · Possibile offuscamento di script", report);
         Assert.Contains("Indicatori: 2 · Accessi non riusciti: 0", report);
