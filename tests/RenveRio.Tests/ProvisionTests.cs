@@ -64,6 +64,10 @@ public class ProvisionTests : IDisposable
         Assert.Equal(1, Run("--program-update", out output));
         Assert.Equal("Occorre la copia installata.", App.Read(Status));
 
+        // The in-place upgrade needs the installed copy.
+        Assert.Equal(1, Run("--upgrade-installed", out output));
+        Assert.Contains("da aggiornare è assente", output);
+
         // Service control is Windows-only: each step prints the first Windows call's error.
         foreach (string step in new[] { "--prepare", "--start", "--remove" })
         {
