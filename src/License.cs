@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 
-// This user's annual licence for the dashboard: addresses and the server's confirmation, kept in App.Profile.
+// Licenza annuale di questo utente per la dashboard: indirizzi e conferma del server, conservati in App.Profile.
 sealed class License
 {
     static readonly string Store = Path.Combine(App.Profile, "licenza.json");
@@ -91,7 +91,7 @@ sealed class License
     }
 }
 
-// The machine's licence as the SYSTEM service keeps it: a grant confirmed with RenveRio's licence server, kept in App.Data.
+// Licenza della macchina come la conserva il servizio SYSTEM: una concessione confermata dal server licenze RenveRio, conservata in App.Data.
 static class LicenseAccess
 {
     static readonly string Store = Path.Combine(App.Data, "licenza-servizio.json");
@@ -124,13 +124,13 @@ static class LicenseAccess
         App.Save(Store, App.Json().Serialize(kept));
     }
 
-    // The service asks only RenveRio's own licence server, never the address the user chose.
+    // Il servizio interroga solo il server licenze di RenveRio, mai l’indirizzo scelto dall’utente.
     static Dictionary<string, object> Confirm(string grant)
     {
         return Ask(TrialAccess.Origin + "/license/grant", new Dictionary<string, object> { { "edition", App.Edition }, { "grant", grant } });
     }
 
-    // The server's answer, also when it comes with an HTTP error status and a message in its body.
+    // La risposta del server, anche quando arriva con uno stato di errore HTTP e un messaggio nel corpo.
     internal static Dictionary<string, object> Ask(string url, object body)
     {
         try { return App.Obj(Http.JsonRequest(url, body)); }

@@ -6,7 +6,8 @@ using MediaDevices;
 
 // Telefoni e fotocamere (MTP) tramite la libreria MediaDevices, caricata da PortableAssembly dalla
 // risorsa "MediaDevices.dll". I file scelti sono copiati in una cartella temporanea del profilo,
-// analizzati con Scanning.QuickFiles e riportati nel rapporto con il percorso sulla periferica.
+// analizzati con Scanning.QuickFiles (rapida) o Scanning.ScanContents (approfondita) e riportati
+// nel rapporto con il percorso sulla periferica.
 static class PortableStorage
 {
     const int MaxFiles = 15000;
@@ -53,7 +54,8 @@ static class PortableStorage
                 catch (Exception error) when (QuickMedia.ReadError(error) || error is ArgumentException || error is NotSupportedException) { errors++; }
             }
 
-            string text = Scanning.QuickFiles(devicePaths.Keys.ToList(), errors, stopped, progress, "Periferica · " + target.Label);
+            List<string> copies = devicePaths.Keys.ToList(); string scope = "Periferica · " + target.Label;
+            string text = quick ? Scanning.QuickFiles(copies, errors, stopped, progress, scope) : Scanning.ScanContents(null, copies, copies.Count, errors, false, Engine.Ready, stopped, progress, scope, true);
             foreach (KeyValuePair<string, string> path in devicePaths.OrderByDescending(p => p.Key.Length)) text = text.Replace(path.Key, path.Value);
             if (limited) { progress.Warn(); text += "Limite raggiunto: analisi parziale dei primi " + MaxFiles + " file della periferica.\r\n"; }
             return text;

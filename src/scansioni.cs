@@ -157,7 +157,7 @@ static class Scanning
         return text + ScanContents(null, files, files.Count, errors, false, Engine.Ready, cancel, progress, source, true);
     }
 
-    private static string ScanContents(string path, List<string> localFiles, long fileCount, int errors, bool limited, bool signatures, Func<bool> cancel, ScanProgress progress, string source, bool quick)
+    internal static string ScanContents(string path, List<string> localFiles, long fileCount, int errors, bool limited, bool signatures, Func<bool> cancel, ScanProgress progress, string source, bool quick)
     {
         StringBuilder report = new StringBuilder();
         report.AppendLine("FIRME UFFICIALI CLAMAV");

@@ -69,7 +69,8 @@ public class PortableStorageTests : IDisposable
     {
         string report = PortableStorage.Scan(Phone(), () => false, new ScanProgress(), false);
 
-        Assert.Contains("File selezionati: 5.", report);
+        Assert.StartsWith("FIRME UFFICIALI CLAMAV", report);
+        Assert.DoesNotContain("File selezionati", report);
         Assert.Contains("File analizzati: 5", report);
         Assert.Empty(Copies());
     }
